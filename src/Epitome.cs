@@ -304,13 +304,13 @@ namespace epitome
 							PixelPatchRow = R.Next(Height);
 						}
 
-						error = PatchScore(i,PixelPatchCol,PixelPatchRow);
+						double candidateError = PatchScore(i,PixelPatchCol,PixelPatchRow);
 						// update best patch location
-						if (error < perror)
+						if (candidateError < perror)
 						{
 							BestPixelPatchCol = PixelPatchCol;
 							BestPixelPatchRow = PixelPatchRow;
-							perror = error;
+							perror = candidateError;
 						}
 						CurPixelMoves++;
 					} // iterate through positions
