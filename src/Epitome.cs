@@ -492,9 +492,7 @@ namespace epitome
 
 		private static int PixelErrorSat(Color p1, Color p2)
 		{
-			// Saturation lies in 0..1, so the cube is below 1 and the cast to int always gives 0
-			// unless the two are equal... in which case also 0.
-			return (int)Math.Pow(Math.Abs(p1.GetSaturation() - p2.GetSaturation()),3);
+			return (int)Math.Pow(180*Math.Abs(p1.GetSaturation() - p2.GetSaturation()),3);
 		}
 
 		private static int PixelErrorBright(Color p1, Color p2)
