@@ -329,6 +329,7 @@ namespace epitome {
 			this.RevertEpitome.Name = "RevertEpitome";
 			this.RevertEpitome.TabIndex = 23;
 			this.RevertEpitome.Text = "Revert";
+			this.RevertEpitome.Click += new System.EventHandler(this.RevertEpitome_Click);
 			// 
 			// DebugTextBox
 			// 
@@ -1031,6 +1032,12 @@ EDO.EpitomeShowState = "error";
 		private void RevertImage_Click(object sender, System.EventArgs e) {
 			this.InputImage.Image = EDO.InputImageBitmap;
 			RevertImage.Enabled = false;
+		}
+
+		private void RevertEpitome_Click(object sender, System.EventArgs e) {
+			if (EDO.IsEpitomeDone) {
+				ShowEpitomeImage();
+			}
 		}
 
 		private void ShowPatchDensityMap_Click(object sender, System.EventArgs e) {
