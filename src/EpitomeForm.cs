@@ -599,7 +599,7 @@ namespace epitome {
 			this.PixelErrorMethodEntry.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
 			this.PixelErrorMethodEntry.Location = new System.Drawing.Point(472, 248);
 			this.PixelErrorMethodEntry.Name = "PixelErrorMethodEntry";
-			this.PixelErrorMethodEntry.Size = new System.Drawing.Size(104, 17);
+			this.PixelErrorMethodEntry.Size = new System.Drawing.Size(104, 20);
 			this.PixelErrorMethodEntry.TabIndex = 45;
 			// 
 			// EpitomeForm
