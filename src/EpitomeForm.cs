@@ -809,6 +809,7 @@ namespace epitome {
 				finally {
 					F.Close();
 				}
+				this.EDO.EpitomeData.OnEpitomeString += new Epitome.EpitomeStringEvent(UpdateDebugTextBox);
 				EpitomeDoneHelper();
 				this.ShowEpitomeSequence.Enabled = false;
 				ShowInputImage();
