@@ -35,4 +35,25 @@ namespace epitome
         }
         #endregion
     }
+
+    /// <summary>
+    /// Lets an epitome file name only the types that make up an EpitomeDocObject
+    /// </summary>
+    public class EpitomeDocBinder : SerializationBinder
+    {
+        private static Type[] DocTypes = new Type[] {
+            typeof(EpitomeDocObject), typeof(Epitome), typeof(Patch), typeof(Bitmap), typeof(System.Collections.ArrayList) };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            foreach (Type t in DocTypes)
+            {
+                if (t.FullName == typeName)
+                {
+                    return t;
+                }
+            }
+            throw new SerializationException("Type not allowed in an epitome file: " + typeName);
+        }
+    }
 }

@@ -671,10 +671,10 @@ namespace epitome {
 		private void EpitomeForm_Load(object sender, System.EventArgs e) {
 			// Properties for the file dialog
 			myFileOpenDialog.Filter = 
-				"Image Files (bmp, emf, exif, gif, ico, jpg, png, tiff, wmf)|*.bmp;*.emf;*.exif;*.ico;*.jpg;*.jpeg;*.png;*.tiff;*.wmf|All Files (*.*)|*.*";
+				"Image Files (bmp, emf, exif, gif, ico, jpg, png, tiff, wmf)|*.bmp;*.emf;*.exif;*.gif;*.ico;*.jpg;*.jpeg;*.png;*.tiff;*.wmf|All Files (*.*)|*.*";
 
 			mySaveFileDialog.Filter =
-				"Image Files (bmp, emf, exif, gif, ico, jpg, png, tiff, wmf)|*.bmp;*.emf;*.exif;*.ico;*.jpg;*.jpeg;*.png;*.tiff;*.wmf|All Files (*.*)|*.*";
+				"Image Files (bmp, emf, exif, gif, ico, jpg, png, tiff, wmf)|*.bmp;*.emf;*.exif;*.gif;*.ico;*.jpg;*.jpeg;*.png;*.tiff;*.wmf|All Files (*.*)|*.*";
 		}
 
 		private void LoadImage_Click(object sender, System.EventArgs e) {
@@ -692,10 +692,11 @@ namespace epitome {
 					w = (int) (this.EDO.InputImageBitmap.Width/r);
 					h = (int) (this.EDO.InputImageBitmap.Height/r);
 				}
-				this.EpitomeWidthEntry.Value = w;
-				this.EpitomeHeightEntry.Value = h;
-				this.GenerateEpitome.Enabled = true;
+				this.EpitomeWidthEntry.Value = Math.Max(w,this.EpitomeWidthEntry.Minimum);
+				this.EpitomeHeightEntry.Value = Math.Max(h,this.EpitomeHeightEntry.Minimum);
+				this.GenerateEpitome.Enabled = (this.WorkerThread == null) || !this.WorkerThread.IsAlive;
 				this.RevertImage.Enabled = false;
+				this.EDO.IsEpitomeDone = false;
 			}
 		}
 
@@ -773,7 +774,7 @@ namespace epitome {
 			mySaveFileDialog.Filter = "Epitome Files (*.epi)|*.epi|All Files (*.*)|*.*";
 			if (mySaveFileDialog.ShowDialog() == DialogResult.OK) {
 				System.IO.FileStream F = new System.IO.FileStream(
-					mySaveFileDialog.FileName,FileMode.OpenOrCreate,FileAccess.Write);
+					mySaveFileDialog.FileName,FileMode.Create,FileAccess.Write);
 				EpitomeFilePathLabel.Text = mySaveFileDialog.FileName;
 				try {
 					B.Serialize(F,EDO);
@@ -785,7 +786,6 @@ namespace epitome {
 				finally {
 					F.Close();
 				}
-				EpitomeFilePathLabel.Text = mySaveFileDialog.FileName;
 			}
 			mySaveFileDialog.Filter = s;
 		}
@@ -793,6 +793,7 @@ namespace epitome {
 		private void LoadEpitome_Click(object sender, System.EventArgs e) {
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter B = 
 				new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+			B.Binder = new EpitomeDocBinder();
 			string s = myFileOpenDialog.Filter;
 			myFileOpenDialog.Filter = "Epitome Files (*.epi)|*.epi|All Files (*.*)|*.*";
 			if (myFileOpenDialog.ShowDialog() == DialogResult.OK) {
@@ -803,7 +804,7 @@ namespace epitome {
 				}
 				catch (SerializationException exc) {
 					MessageBox.Show("Deserialization error \"" + exc.Message + " from " + exc.Source,"Error Loading Epitome");
-					EDO = new EpitomeDocObject();
+					myFileOpenDialog.Filter = s;
 					return;
 				}
 				finally {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using Xunit;
 
@@ -43,6 +44,11 @@ namespace epitome.Tests
 				d.ClickAnswering("LoadImage", d.SavePicture("wide.png", 1200, 400));
 				Assert.Equal(256m, ((NumericUpDown) d.Get("EpitomeWidthEntry")).Value);
 				Assert.Equal(85m, ((NumericUpDown) d.Get("EpitomeHeightEntry")).Value);
+
+				// a quarter below the entries' minimum of 10 is raised to it
+				d.ClickAnswering("LoadImage", d.SavePicture("tiny.png", 30, 20));
+				Assert.Equal(10m, ((NumericUpDown) d.Get("EpitomeWidthEntry")).Value);
+				Assert.Equal(10m, ((NumericUpDown) d.Get("EpitomeHeightEntry")).Value);
 			}
 		}
 
@@ -242,6 +248,12 @@ namespace epitome.Tests
 					Assert.Contains("Patch Density Range: ", d.Text("DebugTextBox"));
 
 					Assert.Contains("Error Loading Epitome", d.ClickAnswering("LoadEpitome", d.SavePicture("not.epi", 10, 10)));
+
+					// a file that names a type outside the document is refused, not built
+					string foreign = Path.Combine(d.Folder, "foreign.epi");
+					using (FileStream f = File.Create(foreign))
+						new BinaryFormatter().Serialize(f, new Hashtable());
+					Assert.Contains("Error Loading Epitome", d.ClickAnswering("LoadEpitome", foreign));
 				}
 			}
 			finally
@@ -289,6 +301,11 @@ namespace epitome.Tests
 				}
 
 				d.Click("RevertEpitome");
+				Assert.Same(ep.EpitomeBitmap, d.Image("EpitomeImage"));
+
+				// the epitome belongs to the old picture: a click on a new, larger one outlines nothing
+				d.ClickAnswering("LoadImage", d.SavePicture("larger.png", 120, 80));
+				d.MouseDown("InputImage", 100, 70);
 				Assert.Same(ep.EpitomeBitmap, d.Image("EpitomeImage"));
 			}
 		}
