@@ -217,8 +217,8 @@ namespace epitome
 			R = new Random();
 
 			// create all patches, return the number of trials (will be larger, since we are rejecting patches from certain areas to ensure patch diversity)
-			int numpatches = GeneratePatches(Source);			
-			RaiseStringEvent("Total Patches: "+NumPatches+" Trials: "+numpatches+"\n");
+			int trials = GeneratePatches(Source);			
+			RaiseStringEvent("Total Patches: "+NumPatches+" Trials: "+trials+"\n");
 
 			// distribute patches randomly to map
 			EpitomeBitmap = new Bitmap(Width, Height);
@@ -509,10 +509,10 @@ namespace epitome
 			Color Included = Color.FromArgb(255,255,255);
 
 			// paint all Source pixels as not included
-			int row,col,randomPatch;
-			for (row=0; row<Source.Width; row++)
-				for (col=0; col<Source.Height; col++)
-					Available.SetPixel(row,col,NotIncluded);
+			int row,col,randomPatchSize;
+			for (col=0; col<Source.Width; col++)
+				for (row=0; row<Source.Height; row++)
+					Available.SetPixel(col,row,NotIncluded);
 
 			// generate Patches only until no more can be generated
 			int pixelsLeft = Source.Width*Source.Height;
@@ -525,10 +525,10 @@ namespace epitome
 			{
 				attempts++;
 				// start somewhere in the available pixels
-				randomPatch = this.R.Next(PatchSizeMax-PatchSizeMin+1)+PatchSizeMin;
+				randomPatchSize = this.R.Next(PatchSizeMax-PatchSizeMin+1)+PatchSizeMin;
 				// The start may fall up to one patch size before the edge so that edge pixels are
 				// hit as often as inner ones; it is clamped back into the picture just below.
-				patchX = R.Next(Xbound+randomPatch) - randomPatch; patchY = R.Next(Ybound+randomPatch) - randomPatch;
+				patchX = R.Next(Xbound+randomPatchSize) - randomPatchSize; patchY = R.Next(Ybound+randomPatchSize) - randomPatchSize;
 
 				// if any of these pixels are available, create a patch there
 				int PatchPixelsNotInUse=0;
@@ -536,10 +536,10 @@ namespace epitome
 				// After clamping the patch lies fully inside the source, which
 				// UpdateSourcePatchMap relies on because it indexes without wrapping; this needs
 				// the source to be at least PatchSizeMax in each dimension.
-				patchX = Math.Min(patchX,Xbound-randomPatch);
-				patchY = Math.Min(patchY,Ybound-randomPatch);
-				for (int i=0; i<randomPatch; i++)
-					for (int j=0; j<randomPatch; j++)
+				patchX = Math.Min(patchX,Xbound-randomPatchSize);
+				patchY = Math.Min(patchY,Ybound-randomPatchSize);
+				for (int i=0; i<randomPatchSize; i++)
+					for (int j=0; j<randomPatchSize; j++)
 						if (Available.GetPixel((patchX+i) % (Xbound), (patchY+j) % (Ybound)).ToArgb()== NotIncluded.ToArgb())
 						{
 							PatchPixelsNotInUse++;
@@ -549,7 +549,7 @@ namespace epitome
 				if (PatchPixelsNotInUse>0)
 				{
 					NumPatches++;
-					Patches.Add(new Patch(Source,patchX,patchY,randomPatch,randomPatch));
+					Patches.Add(new Patch(Source,patchX,patchY,randomPatchSize,randomPatchSize));
 				}
 			}
 
@@ -566,15 +566,15 @@ namespace epitome
 			PatchQuilt = new Bitmap(this.QuiltWidth,this.QuiltHeight);
 			// Each quilt cell is one pixel larger than the biggest patch, leaving a gap between
 			// patches.
-			int TrialSize = PatchSizeMax+1;
+			int CellSize = PatchSizeMax+1;
 
 			// quilted patches, as many as fit into the quilt
-			int PatchesToShow = Math.Min((int)(QuiltWidth/TrialSize)*(int)(QuiltHeight/TrialSize),Patches.Count);
-			int PerRow = QuiltWidth/TrialSize;
+			int PatchesToShow = Math.Min((int)(QuiltWidth/CellSize)*(int)(QuiltHeight/CellSize),Patches.Count);
+			int PerRow = QuiltWidth/CellSize;
 			for (int i=0; i<PatchesToShow; i++)
 			{
-				int StartX = TrialSize*(i % (PerRow));
-				int StartY = TrialSize*(i / (PerRow));
+				int StartX = CellSize*(i % (PerRow));
+				int StartY = CellSize*(i / (PerRow));
 				// draw one patch
 				for (int j=0; j<((Patch)(Patches[i])).Width; j++)
 					for (int k=0; k<((Patch)(Patches[i])).Height; k++)
