@@ -330,7 +330,7 @@ namespace epitome
 					error += ((Patch)(Patches[i])).CurScore;
 				} // for each patch
 
-				// The epitome is cleared before the last pass so only black pixels remain for
+				// The epitome is cleared after the last pass so only black pixels remain for
 				// UpdateEpitome to overwrite; PatchScore is not called again after this point.
 				if (iteration == MaxIterations-1 || this.StopRequested)
 					this.EpitomeBitmap = new Bitmap(Width, Height);
@@ -410,8 +410,6 @@ namespace epitome
 		{
 			double ret=0;
 			int PixelCol, PixelRow;
-			int BitmapWidth = Width;
-			int BitmapHeight = Height;
 			int PatchWidth = ((Patch)(Patches[p])).Width;
 			int PatchHeight = ((Patch)(Patches[p])).Height;
 			Bitmap PatchData = ((Patch)(Patches[p])).PixelData;
@@ -423,12 +421,12 @@ namespace epitome
 					// Black epitome pixels are skipped, so a placement over pure black costs
 					// nothing; a true black pixel in the picture is treated the same as an empty
 					// one.
-					if (EpitomeBitmap.GetPixel((X+PixelCol)%(BitmapWidth),
-											  (Y+PixelRow)%(BitmapHeight)).ToArgb() != Color.Black.ToArgb())
+					if (EpitomeBitmap.GetPixel((X+PixelCol)%(Width),
+											  (Y+PixelRow)%(Height)).ToArgb() != Color.Black.ToArgb())
 					{
 						ret += PixelErrorDelegate(PatchData.GetPixel(PixelCol,PixelRow),
-												  EpitomeBitmap.GetPixel((X+PixelCol)%(BitmapWidth),
-																		(Y+PixelRow)%(BitmapHeight)));
+												  EpitomeBitmap.GetPixel((X+PixelCol)%(Width),
+																		(Y+PixelRow)%(Height)));
 					}
 				}
 			}
@@ -569,7 +567,7 @@ namespace epitome
 			int CellSize = PatchSizeMax+1;
 
 			// quilted patches, as many as fit into the quilt
-			int PatchesToShow = Math.Min((int)(QuiltWidth/CellSize)*(int)(QuiltHeight/CellSize),Patches.Count);
+			int PatchesToShow = Math.Min((QuiltWidth/CellSize)*(QuiltHeight/CellSize),Patches.Count);
 			int PerRow = QuiltWidth/CellSize;
 			for (int i=0; i<PatchesToShow; i++)
 			{
@@ -815,7 +813,7 @@ namespace epitome
 		}
 		#endregion
 		#endregion
+		#endregion
 	}
-	#endregion
 
 } // namespace epitome
