@@ -721,16 +721,16 @@ namespace epitome {
 			if (imageTypes == null) {
 				// Hsahtable doesn't case-insensitive comparison, using lower case extensions
 				imageTypes = new Hashtable(22,0.5F);
-				imageTypes.Add("bmp",  (int) 0);
-				imageTypes.Add("emf",  (int) 1);
-				imageTypes.Add("exif", (int) 2);
-				imageTypes.Add("gif",  (int) 3);
-				imageTypes.Add("ico",  (int) 4);
-				imageTypes.Add("jpg",  (int) 5);
-				imageTypes.Add("jpeg", (int) 6);
-				imageTypes.Add("png",  (int) 7);
-				imageTypes.Add("tiff", (int) 8);
-				imageTypes.Add("wmf",  (int) 9);
+				imageTypes.Add("bmp",  0);
+				imageTypes.Add("emf",  1);
+				imageTypes.Add("exif", 2);
+				imageTypes.Add("gif",  3);
+				imageTypes.Add("ico",  4);
+				imageTypes.Add("jpg",  5);
+				imageTypes.Add("jpeg", 6);
+				imageTypes.Add("png",  7);
+				imageTypes.Add("tiff", 8);
+				imageTypes.Add("wmf",  9);
 			}
 			string[] b = filename.Split(new char[] { '.' });
 			string extension = b[b.GetUpperBound(0)];
@@ -970,15 +970,15 @@ namespace epitome {
 		}
 
 		private void UpdateEpitomeShowState() {
-if (EpitomeShowNormal.Checked) {
-EDO.EpitomeShowState = "normal";
-} else if (EpitomeShowTiled.Checked) {
-EDO.EpitomeShowState = "tiled";
-} else if (EpitomeShowScaled.Checked) {
-EDO.EpitomeShowState = "scaled";
-} else {
-EDO.EpitomeShowState = "error";
-}
+			if (EpitomeShowNormal.Checked) {
+				EDO.EpitomeShowState = "normal";
+			} else if (EpitomeShowTiled.Checked) {
+				EDO.EpitomeShowState = "tiled";
+			} else if (EpitomeShowScaled.Checked) {
+				EDO.EpitomeShowState = "scaled";
+			} else {
+				EDO.EpitomeShowState = "error";
+			}
 
 			if (EDO.IsEpitomeDone) {
 				ShowEpitomeImage();
@@ -1002,18 +1002,18 @@ EDO.EpitomeShowState = "error";
 				Bitmap aBitmap;
 				aBitmap = new Bitmap(
 					this.DebugPictureBox.Size.Width,this.DebugPictureBox.Size.Height);
-				int itw = ((Bitmap) this.EDO.EpitomeData.EpitomeSequence[0]).Height + 1;
-				int itl = ((Bitmap) this.EDO.EpitomeData.EpitomeSequence[0]).Width + 1;
-				int nw = this.DebugPictureBox.Width / itl;
-				int nh = this.DebugPictureBox.Height / itw;
-				int what = (nw*nh);
-				if (EDO.EpitomeData.EpitomeSequence.Count < what) {
-					what = EDO.EpitomeData.EpitomeSequence.Count;
+				int cellHeight = ((Bitmap) this.EDO.EpitomeData.EpitomeSequence[0]).Height + 1;
+				int cellWidth = ((Bitmap) this.EDO.EpitomeData.EpitomeSequence[0]).Width + 1;
+				int nw = this.DebugPictureBox.Width / cellWidth;
+				int nh = this.DebugPictureBox.Height / cellHeight;
+				int shown = (nw*nh);
+				if (EDO.EpitomeData.EpitomeSequence.Count < shown) {
+					shown = EDO.EpitomeData.EpitomeSequence.Count;
 				}
 				int o,oi,oj,i,j;
-				for (o = 0; o < what; o++) {
-					oi = (o % nw) * itl;
-					oj = (o / nw) * itw;
+				for (o = 0; o < shown; o++) {
+					oi = (o % nw) * cellWidth;
+					oj = (o / nw) * cellHeight;
 					for (i = 0; i < ((Bitmap) this.EDO.EpitomeData.EpitomeSequence[0]).Width; i++) {
 						for (j = 0; j < ((Bitmap) this.EDO.EpitomeData.EpitomeSequence[0]).Height; j++) {
 							aBitmap.SetPixel(
