@@ -19,7 +19,7 @@ namespace epitome.Tests
 		public string Folder;
 		private string answer; // file name typed into the next file dialog
 		private ArrayList captions; // captions of the message boxes that were closed
-		private int tries; // answers given to the open file dialog
+		private int tries; // ticks that the open file dialog has been shown
 
 		public FormDriver()
 		{
@@ -117,10 +117,12 @@ namespace epitome.Tests
 					return;
 				}
 			}
-			if (fileDialog != null && ++this.tries > 40)
+			if (fileDialog != null && ++this.tries > 50)
 				fileDialog.Close(); // give up, as Cancel does
-			else if (fileDialog != null)
+			else if (fileDialog != null && this.tries > 10)
 			{
+				// answered only once it has settled: pressing Open while Mono's dialog still makes
+				// its thumbnails deadlocks the dialog
 				name.Text = this.answer;
 				fileDialog.BeginInvoke(new MethodInvoker(((Button) fileDialog.AcceptButton).PerformClick));
 			}
